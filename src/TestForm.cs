@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -522,6 +523,51 @@ namespace SAPI5Test
         #endregion
 
         #region Events
+
+        private void TestForm_Load(object sender, EventArgs e)
+        {
+            try
+            {
+                mI18n = new I18N(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Languages"));
+
+                mCurrentVoice = new SpVoice();
+                mCurrentVoice.Word += new _ISpeechVoiceEvents_WordEventHandler(mCurrentVoice_Word);
+                mCurrentVoice.Sentence += new _ISpeechVoiceEvents_SentenceEventHandler(mCurrentVoice_Sentence);
+                mCurrentVoice.Phoneme += new _ISpeechVoiceEvents_PhonemeEventHandler(mCurrentVoice_Phoneme);
+                mCurrentVoice.Viseme += new _ISpeechVoiceEvents_VisemeEventHandler(mCurrentVoice_Viseme);
+                mCurrentVoice.StartStream += new _ISpeechVoiceEvents_StartStreamEventHandler(mCurrentVoice_StartStream);
+                mCurrentVoice.EndStream += new _ISpeechVoiceEvents_EndStreamEventHandler(mCurrentVoice_EndStream);
+
+                mVoicesList.SelectedIndex = AddTokens(mCurrentVoice.GetVoices("", ""), mVoices, mVoicesList.Items, mCurrentVoice.Voice);
+                mOutputList.SelectedIndex = AddTokens(mCurrentVoice.GetAudioOutputs("", ""), mOutputs, mOutputList.Items, mCurrentVoice.AudioOutput);
+                mFormatList.Items.AddRange(Enum.GetNames(typeof(SpeechAudioFormatType)));
+                mFormatList.SelectedItem = mCurrentVoice.AudioOutputStream.Format.Type.ToString();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, mI18n["Error"], MessageBoxButtons.OK, MessageBoxIcon.Error);
+                DisableAll(this);
+            }
+        }
+
+        /// <summary>
+        /// Adds each token to the list and its description to the items, in the same order, and
+        /// returns the index of the one described as the current token.
+        /// </summary>
+        private static int AddTokens(IEnumerable tokens, List<ISpeechObjectToken> list, IList items, ISpeechObjectToken current)
+        {
+            int selected = -1;
+            foreach (ISpeechObjectToken token in tokens)
+            {
+                if (token.GetDescription(0) == current.GetDescription(0))
+                {
+                    selected = list.Count;
+                }
+                list.Add(token);
+                items.Add(token.GetDescription(0));
+            }
+            return selected;
+        }
 
         private void mSpeakBtn_Click(object sender, EventArgs e)
         {
