@@ -723,6 +723,7 @@ namespace SAPI5Test
             using (var st = Assembly.GetExecutingAssembly().GetManifestResourceStream("SAPI5Test.Resources.tada.wav"))
             {
                 var sp = new SoundPlayer(st);
+                sp.Load();
                 sp.Play();
             }
         }
