@@ -138,9 +138,12 @@ namespace SpeechLib
             mFile.Write(new byte[44], 0, 44);
         }
 
-        internal void Write(MemoryStream audio)
+        /// <summary>
+        /// The audio data, written after the header that Close fills in.
+        /// </summary>
+        internal Stream Data
         {
-            audio.WriteTo(mFile);
+            get { return mFile; }
         }
 
         public void Close()
@@ -273,7 +276,6 @@ namespace SpeechLib
             double pace = Math.Pow(3, -Rate / 10.0), pitch = Voice.Pitch, loudness = Volume / 125.0;
             ((SpAudioFormatClass)AudioOutputStream.Format).Describe(out rate, out bits, out channels);
             var file = AudioOutputStream as SpFileStream;
-            var audio = new MemoryStream();
             var cues = new List<KeyValuePair<int, Action<object>>>();
             Action<int, Action<object>> at = (when, raise) => cues.Add(new KeyValuePair<int, Action<object>>(when, raise));
 
@@ -297,8 +299,8 @@ namespace SpeechLib
                     }
                     if (file != null)
                     {
-                        WriteTone(audio, rate, bits, channels, duration, pitch, loudness);
-                        WriteTone(audio, rate, bits, channels, pause, pitch, 0);
+                        WriteTone(file.Data, rate, bits, channels, duration, pitch, loudness);
+                        WriteTone(file.Data, rate, bits, channels, pause, pitch, 0);
                     }
                     time += duration + pause;
                 }
@@ -309,10 +311,6 @@ namespace SpeechLib
                 EndStream?.Invoke(number, position);
             });
 
-            if (file != null)
-            {
-                file.Write(audio);
-            }
             mRunningState = SpeechRunState.SRSEIsSpeaking;
             var purge = mPurge = new ManualResetEvent(false);
             int bytesPerSecond = rate * channels * bits / 8;
