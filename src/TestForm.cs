@@ -696,18 +696,23 @@ namespace SAPI5Test
                 // overwritten.
                 var outputFile = new SpFileStream();
                 outputFile.Open(Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory) + @"\clarosapi5test.wav", SpeechStreamFileMode.SSFMCreateForWrite, false);
-                mCurrentVoice.AudioOutputStream = outputFile;
-                mCurrentVoice.Voice = (SpObjectToken)mVoices[mVoicesList.SelectedIndex];
-                mCurrentVoice.Rate = mSpeedTrack.Value;
-                mCurrentVoice.Volume = mVolumeTrack.Value;
+                try
+                {
+                    mCurrentVoice.AudioOutputStream = outputFile;
+                    mCurrentVoice.Voice = (SpObjectToken)mVoices[mVoicesList.SelectedIndex];
+                    mCurrentVoice.Rate = mSpeedTrack.Value;
+                    mCurrentVoice.Volume = mVolumeTrack.Value;
 
-                // No async flag is used here, so Speak returns only after all audio is written.
-                // This is what lets Close and the file open below run on a complete file.
-                mCurrentVoice.Speak(mTextToSpeak.Text,
-                      mXmlYes.Checked ? SpeechVoiceSpeakFlags.SVSFIsXML :
-                      (mXmlNo.Checked ? SpeechVoiceSpeakFlags.SVSFIsNotXML : 0));
-
-                outputFile.Close();
+                    // No async flag is used here, so Speak returns only after all audio is written.
+                    // This is what lets Close and the file open below run on a complete file.
+                    mCurrentVoice.Speak(mTextToSpeak.Text,
+                          mXmlYes.Checked ? SpeechVoiceSpeakFlags.SVSFIsXML :
+                          (mXmlNo.Checked ? SpeechVoiceSpeakFlags.SVSFIsNotXML : 0));
+                }
+                finally
+                {
+                    outputFile.Close();
+                }
                 MessageBox.Show(mI18n["WavFileComplete"], mI18n["TestForm"], MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // This opens the file with whatever program the shell associates with .wav files.
                 Process.Start(Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory) + @"\clarosapi5test.wav");
@@ -733,7 +738,7 @@ namespace SAPI5Test
             try
             {
                 // Try to open the SysWow64\sapi.cpl since we are generally more interested in 32-bit here
-                if (Directory.Exists(Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\..\SysWow64"))
+                if (File.Exists(Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\..\SysWow64\Speech\SpeechUX\sapi.cpl"))
                 {
                     Process.Start(Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\..\SysWow64\Speech\SpeechUX\sapi.cpl");
                 }

@@ -221,6 +221,10 @@ namespace SAPI5Test.Tests
             WithForm(() =>
             {
                 var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "clarosapi5test.wav");
+                // A save that fails after the file is opened leaves it free for the next one.
+                Find<ListBox>("mVoicesList").SelectedIndex = -1;
+                Find<Button>("mSaveBtn").PerformClick();
+                Find<ListBox>("mVoicesList").SelectedIndex = 0;
                 Find<Button>("mSaveBtn").PerformClick();
                 var shortSize = new FileInfo(file).Length;
                 Find<TextBox>("mTextToSpeak").Text += " and a longer one";
@@ -229,7 +233,7 @@ namespace SAPI5Test.Tests
                 Assert.True(bytes.Length > shortSize);
                 Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
                 Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(bytes, 4));
-                Assert.Contains("SAPI5 Test: The WAV file is complete.", mMessages);
+                Assert.Equal(2, mMessages.Count(m => m == "SAPI5 Test: The WAV file is complete."));
             });
         }
 
